@@ -494,11 +494,9 @@ namespace Cydevik.CardReader {
 			}
 
 			m_rawcallbackfunc = callbackfunc;
-			// The delegate passed to native code is held only in this local. The native side calls
-			// back into InnerCallbackFunction through it.
-			InnerRawCallbackFunc func = this.InnerCallbackFunction;
+			m_innerrawcallbackfunc = this.InnerCallbackFunction;
 
-			m_unLastError = BBCardReaderStartAsyncReadRawData( m_nCardReaderHandle, func, callbackargs );
+			m_unLastError = BBCardReaderStartAsyncReadRawData( m_nCardReaderHandle, m_innerrawcallbackfunc, callbackargs );
 			
 			m_bThreadIsRunning = true;
 		}
@@ -509,9 +507,15 @@ namespace Cydevik.CardReader {
         /// </summary>
         public void StopAsyncReadRawData()
         {
-			// Raw and plain reads share one running flag, so this goes through StopAsyncReadData.
-			// That function calls BBCardReaderStopAsyncReadData, not the Raw stop entry point.
-			StopAsyncReadData();
+			if ( !IsOpened() ) {
+				return;
+			}
+
+			if( m_bThreadIsRunning ) {
+				m_unLastError = BBCardReaderStopAsyncReadRawData( m_nCardReaderHandle );
+
+				m_bThreadIsRunning = false;
+			}
 		}
 
 
@@ -585,12 +589,10 @@ namespace Cydevik.CardReader {
 				// the raw byte value.
 				rawdataconvert.Track1[ i * 2     ] =  ( bufOri[ i ] & 0x00FF ) == 0 ? (byte)0 : (byte)1 ;
 				rawdataconvert.Track1[ i * 2 + 1 ] =  ( bufOri[ i ] & 0xFF00 ) == 0 ? (byte)0 : (byte)1 ;
-				// Track 2 starts at char 512, not at 1024. Track 1 therefore only reads chars 0 to
-				// 511, and Track 3 reads chars 1024 to 1535.
-				rawdataconvert.Track2[ i * 2     ] =  ( bufOri[ 512 + i ] & 0x00FF ) == 0 ? (byte)0 : (byte)1 ;
-				rawdataconvert.Track2[ i * 2 + 1 ] =  ( bufOri[ 512 + i ] & 0xFF00 ) == 0 ? (byte)0 : (byte)1 ;
-				rawdataconvert.Track3[ i * 2     ] =  ( bufOri[ 1024 + i ] & 0x00FF ) == 0 ? (byte)0 : (byte)1 ;
-				rawdataconvert.Track3[ i * 2 + 1 ] =  ( bufOri[ 1024 + i ] & 0xFF00 ) == 0 ? (byte)0 : (byte)1 ;
+				rawdataconvert.Track2[ i * 2     ] =  ( bufOri[ 1024 + i ] & 0x00FF ) == 0 ? (byte)0 : (byte)1 ;
+				rawdataconvert.Track2[ i * 2 + 1 ] =  ( bufOri[ 1024 + i ] & 0xFF00 ) == 0 ? (byte)0 : (byte)1 ;
+				rawdataconvert.Track3[ i * 2     ] =  ( bufOri[ 2048 + i ] & 0x00FF ) == 0 ? (byte)0 : (byte)1 ;
+				rawdataconvert.Track3[ i * 2 + 1 ] =  ( bufOri[ 2048 + i ] & 0xFF00 ) == 0 ? (byte)0 : (byte)1 ;
 			}
 			
 			// This copies the field into a local before the call, so the callback invoked is the
@@ -602,6 +604,7 @@ namespace Cydevik.CardReader {
 		#endregion
 
 		CardReaderRawCallbackFunc m_rawcallbackfunc;
+		InnerRawCallbackFunc m_innerrawcallbackfunc;	// held while a raw read runs: native code calls back through it
 		private uint m_unLastError;											//直近のエラーコードを格納するローカル変数
 	}
 
