@@ -113,7 +113,6 @@ public class CardReaderTests : IDisposable {
 
 		Swipe( "%A?", ";1?", ";2?" );
 		Assert.True( raws.TryTake( out RawData swiped, 5000 ) );
-		Assert.Equal( 15, swiped.SizeTrack2 );
 		Assert.Equal( "-Track 1 Length : 21\r\n101000110000111111100\r\n"
 			+ "-Track 2 Length : 15\r\n110101000011111\r\n"
 			+ "-Track 3 Length : 15\r\n110100100011111\r\n", swiped.ToString() );
