@@ -359,9 +359,7 @@ namespace Cydevik.CardReader {
             }
 			m_unLastError = BBCardReaderStartAsyncReadData( m_nCardReaderHandle, f, args );
 
-			// The flag is set even when the native start returns an error. The caller must check
-			// GetLastError to know whether reading actually began.
-			m_bThreadIsRunning = true;
+			m_bThreadIsRunning = ( m_unLastError == SUCCESS );
 		}
 
 		AutoResetEvent m_autoEvent;
@@ -391,20 +389,20 @@ namespace Cydevik.CardReader {
 			} else {
 				nMaxReadTime = nTimeout;
 			}
-			// The due time is nMaxReadTime milliseconds and the period is 200 ms. With nTimeout <=
-			// 0 the due time is 0, so ReadTimeout fires at once and stops the read it is about to
-			// start.
-			m_Cardtime = new Timer(m_timerDelegate,m_autoEvent,nMaxReadTime,200);
+			// The timer is created stopped and started below once the read runs, with a due time of
+			// nMaxReadTime milliseconds and a period of 200 ms. With nTimeout <= 0 the due time is 0,
+			// so ReadTimeout stops the read at once.
+			m_Cardtime = new Timer(m_timerDelegate,m_autoEvent,Timeout.Infinite,200);
 
 			// The event is signalled here, but ReadTimeout only closes it and never waits on it.
 			m_autoEvent.Set();
 
-			// The timer is created before the native read starts. A due time of 0 can therefore
-			// run ReadTimeout before m_bThreadIsRunning is set, and StopAsyncReadData would then
-			// skip the native stop.
 			m_unLastError = BBCardReaderStartAsyncReadData( m_nCardReaderHandle, f, args ) ;
 
-			m_bThreadIsRunning = true;
+			m_bThreadIsRunning = ( m_unLastError == SUCCESS );
+			if ( m_bThreadIsRunning ) {
+				m_Cardtime.Change( nMaxReadTime, 200 );
+			}
 		}
 
 
@@ -420,6 +418,12 @@ namespace Cydevik.CardReader {
 				m_unLastError = BBCardReaderStopAsyncReadData( m_nCardReaderHandle );
 				
 				m_bThreadIsRunning = false;
+
+				// A timed read's timer and event end with it, so the timer stops no later read.
+				if ( m_Cardtime != null ) {
+					m_Cardtime.Dispose();
+					m_autoEvent.Close();
+				}
 			}
 		}
 
@@ -498,7 +502,7 @@ namespace Cydevik.CardReader {
 
 			m_unLastError = BBCardReaderStartAsyncReadRawData( m_nCardReaderHandle, m_innerrawcallbackfunc, callbackargs );
 			
-			m_bThreadIsRunning = true;
+			m_bThreadIsRunning = ( m_unLastError == SUCCESS );
 		}
 
 

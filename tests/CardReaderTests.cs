@@ -79,6 +79,21 @@ public class CardReaderTests : IDisposable {
 		Thread.Sleep( 2000 );
 		Swipe( "%B?" );
 		Assert.Null( NextSwipe( 500 ) );
+		File.Delete( "swipe.txt" );	// the swipe that no read took
+
+		// A timeout of 0 stops the read at once, every time.
+		for ( int i = 0; i < 20; i++ ) {
+			m_reader.StartAsyncReadData( m_onSwipe, 0, 0 );
+			Assert.True( SpinWait.SpinUntil( () => !m_reader.m_bThreadIsRunning, 1000 ) );
+		}
+
+		// A timed read stopped by the caller leaves no timer to stop the next read.
+		m_reader.StartAsyncReadData( m_onSwipe, 0, 500 );
+		m_reader.StopAsyncReadData();
+		m_reader.StartAsyncReadData( m_onSwipe, 0 );
+		Thread.Sleep( 1000 );
+		Swipe( "%D?" );
+		Assert.Equal( "%D?", NextSwipe() );
 	}
 
 	[Fact]
