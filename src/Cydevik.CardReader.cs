@@ -210,7 +210,7 @@ namespace Cydevik.CardReader {
 		/// <param name="arg">CardReaderクラスの内部で管理してるハンドル情報</param>
 		/// <param name="data">磁気データ</param>
 		/// <param name="rawdata">原磁気データ</param>
-		private delegate void InnerRawCallbackFunc(uint arg, string data, nint rawdata);
+		private delegate void InnerRawCallbackFunc(uint arg, string data, IntPtr rawdata);
 
 		/// <summary>
 		/// カード読み取りスレッドの開始
@@ -552,7 +552,7 @@ namespace Cydevik.CardReader {
         /// <param name="arg">内部ハンドル</param>
         /// <param name="data">磁気データ</param>
         /// <param name="rawdata">原磁気データ</param>
-        private void InnerCallbackFunction(System.UInt32 arg, string data, nint rawdata)
+        private void InnerCallbackFunction(System.UInt32 arg, string data, IntPtr rawdata)
         {
             RawData rawdataconvert = new RawData(0);
 			Char[]  bufOri = new System.Char[ 1024 * 3 + 6 ];
