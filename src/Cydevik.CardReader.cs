@@ -599,11 +599,7 @@ namespace Cydevik.CardReader {
 				rawdataconvert.Track3[ i * 2 + 1 ] =  ( bufOri[ 2048 + i ] & 0xFF00 ) == 0 ? (byte)0 : (byte)1 ;
 			}
 			
-			// This copies the field into a local before the call, so the callback invoked is the
-			// one stored when this line runs.
-			CardReaderRawCallbackFunc callback = m_rawcallbackfunc;
-			
-			callback( arg, data, rawdataconvert );
+			m_rawcallbackfunc( arg, data, rawdataconvert );
 		}
 		#endregion
 
